@@ -163,7 +163,7 @@ namespace datamatrix
                     Document document = new Document();
                     // The page size in points equals the pixel size, so at 72 points per inch the
                     // image fills the page with no scaling.
-                    document.SetPageSize(new Rectangle(0f, 0f, (float)bmp.Width, (float)bmp.Height, 0));
+                    document.SetPageSize(new Rectangle(0f, 0f, (float)bmp.Width, (float)bmp.Height));
                     document.NewPage();
 
                     Image image = Image.GetInstance(ms);
