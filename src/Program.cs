@@ -94,11 +94,9 @@ namespace datamatrix
             // The barcode text becomes the file name, so it must only contain characters that are
             // valid in a Windows path.
             string fileName = Path.Combine(folder, string.Format("{0}.pdf", barcodeText));
-            // Replace acts on the whole path, so any "pdf" inside the barcode text or folder is
-            // also changed; the extension checks below rely on the result.
-            string jpgFile = fileName.Replace("pdf", "jpg");
-            string textFile = fileName.Replace("pdf", "txt");
-            string postScriptName = fileName.Replace("pdf", "ps");
+            string jpgFile = Path.ChangeExtension(fileName, "jpg");
+            string textFile = Path.ChangeExtension(fileName, "txt");
+            string postScriptName = Path.ChangeExtension(fileName, "ps");
             List<String> filesToDelete = new List<string>();
             filesToDelete.Add(postScriptName);
             filesToDelete.Add(jpgFile);
@@ -147,10 +145,8 @@ namespace datamatrix
 
                 if (textFile.Length > 0)
                 {
-                    // The sequence "\n\r" is written as it stands, in that order, between the
-                    // sections.
-                    string sizeInfo = string.Format("Dimensions: {0} x {1}\n\r", bmp.Width, bmp.Height);
-                    File.WriteAllText(textFile, string.Format("{0}ASCII85:\n\r{1}\n\rHEXDECIMAL:\n\r{2}", sizeInfo, table85, hex));
+                    string sizeInfo = string.Format("Dimensions: {0} x {1}\r\n", bmp.Width, bmp.Height);
+                    File.WriteAllText(textFile, string.Format("{0}ASCII85:\r\n{1}\r\nHEXDECIMAL:\r\n{2}", sizeInfo, table85, hex));
                 }
                 else
                 {

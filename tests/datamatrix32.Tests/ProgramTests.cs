@@ -20,17 +20,18 @@ namespace datamatrix.Tests
         /// <param name="text">Barcode text.</param>
         [Theory]
         [InlineData("HELLO123")]
-        [InlineData("0104012345678901")]
+        [InlineData("Xpdf9")]
         public void WritesAllFourFiles(string text)
         {
             string output;
             string folder = Path.Combine(Run(text, out output), @"C:\barcode");
             string jpgFile = Path.Combine(folder, text + ".jpg");
+            Assert.Equal(4, Directory.GetFiles(folder).Length);
             byte[] jpg = File.ReadAllBytes(jpgFile);
             using (Bitmap bmp = new Bitmap(jpgFile))
             {
                 Assert.Equal(text, new BarcodeReader { Options = { PureBarcode = true } }.Decode(bmp).Text);
-                string[] sections = File.ReadAllText(Path.Combine(folder, text + ".txt")).Split(new[] { "\n\r" }, StringSplitOptions.None);
+                string[] sections = File.ReadAllText(Path.Combine(folder, text + ".txt")).Split(new[] { "\r\n" }, StringSplitOptions.None);
                 Assert.Equal(new[] { string.Format("Dimensions: {0} x {1}", bmp.Width, bmp.Height), "ASCII85:", Program.Ascii85Encode(jpg), "HEXDECIMAL:", BitConverter.ToString(jpg).Replace("-", string.Empty) }, sections);
 
                 PdfReader pdf = new PdfReader(Path.Combine(folder, text + ".pdf"));
