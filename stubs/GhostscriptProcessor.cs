@@ -12,6 +12,9 @@ namespace Ghostscript.NET.Processor
     /// </summary>
     public class GhostscriptProcessor : IDisposable
     {
+        /// <summary>
+        /// Debian's Ghostscript library.
+        /// </summary>
         private const string c_library = "libgs.so.10";
 
         /// <summary>
@@ -92,18 +95,33 @@ namespace Ghostscript.NET.Processor
             return length;
         }
 
+        /// <summary>
+        /// Create a Ghostscript instance.
+        /// </summary>
         [DllImport(c_library)]
         private static extern int gsapi_new_instance(out IntPtr instance, IntPtr caller);
 
+        /// <summary>
+        /// Set the callbacks for standard input, output and error.
+        /// </summary>
         [DllImport(c_library)]
         private static extern int gsapi_set_stdio(IntPtr instance, StdioCallback input, StdioCallback output, StdioCallback error);
 
+        /// <summary>
+        /// Run Ghostscript with the switches.
+        /// </summary>
         [DllImport(c_library)]
         private static extern int gsapi_init_with_args(IntPtr instance, int argc, string[] argv);
 
+        /// <summary>
+        /// Finish the run.
+        /// </summary>
         [DllImport(c_library)]
         private static extern int gsapi_exit(IntPtr instance);
 
+        /// <summary>
+        /// Free the instance.
+        /// </summary>
         [DllImport(c_library)]
         private static extern void gsapi_delete_instance(IntPtr instance);
     }
