@@ -37,7 +37,9 @@ namespace datamatrix
         public static void convertToPs(string inputFile, string outputFile)
         {
             List<string> switches = new List<string>();
-            string s = string.Format("-sOutputFile={0}", outputFile);
+            // Ghostscript reads '%' in an output name as a page-number format, so it is doubled to
+            // stand for itself.
+            string s = string.Format("-sOutputFile={0}", outputFile.Replace("%", "%%"));
 
             using (GhostscriptProcessor processor = new GhostscriptProcessor())
             {
@@ -198,6 +200,8 @@ namespace datamatrix
                     catch (Exception ex)
                     {
                          Console.WriteLine("Install Ghostscript 32bit to produce postscript."); 
+                         Console.WriteLine(ex.Message);
+                         Environment.ExitCode = 1;
                     }
                 }
 

@@ -21,6 +21,7 @@ namespace datamatrix.Tests
         [Theory]
         [InlineData("HELLO123")]
         [InlineData("Xpdf9")]
+        [InlineData("50%")]
         public void WritesAllFourFiles(string text)
         {
             string output;
@@ -61,6 +62,19 @@ namespace datamatrix.Tests
         }
 
         /// <summary>
+        /// A PostScript file that can't be written is reported, with its reason, and fails the run.
+        /// </summary>
+        [Fact]
+        public void FailedPostScriptFailsTheRun()
+        {
+            string output;
+            string directory = Run("BLOCKED1", out output, "BLOCKED1.ps", 1);
+            Assert.Contains("Install Ghostscript 32bit to produce postscript.", output);
+            Assert.Contains("Ghostscript failed", output);
+            Assert.True(File.Exists(Path.Combine(directory, @"C:\barcode", "BLOCKED1.pdf")));
+        }
+
+        /// <summary>
         /// Full groups, zero groups and short last groups follow the ASCII85 definition.
         /// </summary>
         [Fact]
@@ -79,11 +93,18 @@ namespace datamatrix.Tests
         /// </summary>
         /// <param name="args">Command line arguments.</param>
         /// <param name="output">What the program printed.</param>
+        /// <param name="blockedName">A name in the output folder that is made a folder first, or null.</param>
+        /// <param name="exitCode">The exit code the run must end with.</param>
         /// <returns>The working directory.</returns>
-        private static string Run(string args, out string output)
+        private static string Run(string args, out string output, string blockedName = null, int exitCode = 0)
         {
             string directory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(directory);
+            if (blockedName != null)
+            {
+                Directory.CreateDirectory(Path.Combine(directory, @"C:\barcode", blockedName));
+            }
+
             string program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "datamatrix32.exe");
             ProcessStartInfo start = new ProcessStartInfo("mono", string.Format("\"{0}\" {1}", program, args));
             start.WorkingDirectory = directory;
@@ -95,7 +116,7 @@ namespace datamatrix.Tests
                 process.StandardInput.Close();
                 output = process.StandardOutput.ReadToEnd();
                 Assert.True(process.WaitForExit(60000));
-                Assert.Equal(0, process.ExitCode);
+                Assert.Equal(exitCode, process.ExitCode);
             }
 
             return directory;
