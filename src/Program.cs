@@ -222,9 +222,9 @@ namespace datamatrix
             // to keep the most significant digit first.
             for (int index = 4; index >= 0; index--)
             {
-                // Each digit 0..84 is offset by '!' (33), so output characters range from '!' to
-                // 'u'.
-                encodedBytes[index] = (char)((value % 85) + '!');
+                // Each digit 0..84 is offset by c_firstCharacter, so output characters range from
+                // c_firstCharacter to c_lastCharacter.
+                encodedBytes[index] = (char)((value % 85) + c_firstCharacter);
                 value /= 85;
             }
 
