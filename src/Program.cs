@@ -161,7 +161,7 @@ namespace datamatrix
                     Document document = new Document();
                     // The page size in points equals the pixel size, so at 72 points per inch the
                     // image fills the page with no scaling.
-                    document.SetPageSize(new Rectangle(0f, 0f, (float)bmp.Width, (float)bmp.Height));
+                    document.SetPageSize(new Rectangle(0f, 0f, bmp.Width, bmp.Height));
                     document.NewPage();
 
                     Image image = Image.GetInstance(ms);
