@@ -37,9 +37,6 @@ namespace datamatrix
         public static void convertToPs(string inputFile, string outputFile)
         {
             List<string> switches = new List<string>();
-            // Ghostscript reads '%' in an output name as a page-number format, so it is doubled to
-            // stand for itself.
-            string s = string.Format("-sOutputFile={0}", outputFile.Replace("%", "%%"));
 
             using (GhostscriptProcessor processor = new GhostscriptProcessor())
             {
@@ -52,7 +49,9 @@ namespace datamatrix
                 // Page content in the PostScript output is written as ASCII85 text rather than
                 // binary.
                 switches.Add("-dASCII85EncodePages=true");
-                switches.Add(s);
+                // Ghostscript reads '%' in an output name as a page-number format, so it is doubled
+                // to stand for itself.
+                switches.Add(string.Format("-sOutputFile={0}", outputFile.Replace("%", "%%")));
                 switches.Add("-f");
                 switches.Add(inputFile);
                 processor.StartProcessing(switches.ToArray(), null);
@@ -119,16 +118,15 @@ namespace datamatrix
             string table85 = string.Empty; 
             DmtxImageEncoder encoder = new DmtxImageEncoder();
             DmtxImageEncoderOptions options = new DmtxImageEncoderOptions();
-            Bitmap bmp = new Bitmap(38, 38, PixelFormat.Format8bppIndexed);
             options.ModuleSize = 2;
             options.MarginSize = 1;
             options.BackColor = Color.White; 
             options.ForeColor = Color.Black; 
             options.Scheme = DmtxScheme.DmtxSchemeAsciiGS1;
 
-            // The bitmap created above is replaced here; its size comes from the encoder, the
-            // content length and ModuleSize/MarginSize.
-            bmp = encoder.EncodeImage(barcodeText, options);
+            // The bitmap's size comes from the encoder, the content length and
+            // ModuleSize/MarginSize.
+            Bitmap bmp = encoder.EncodeImage(barcodeText, options);
             bmp.SetResolution(96, 96);
             using (MemoryStream ms = new MemoryStream())
             {
@@ -179,12 +177,9 @@ namespace datamatrix
 
                     try
                     {
-                        bool flag = false;
-                        // The loop sleeps at least once, 2 seconds, before checking for the PDF;
-                        // flag is always true after it, so conversion always follows.
+                        // The loop sleeps at least once, 2 seconds, before checking for the PDF.
                         while (true)
                         {
-                            flag = true;
                             Thread.Sleep(2000);
                             if (File.Exists(fileName))
                             {
@@ -192,10 +187,7 @@ namespace datamatrix
                             }
                         }
 
-                        if (flag)
-                        {
-                            convertToPs(fileName, postScriptName);
-                        }
+                        convertToPs(fileName, postScriptName);
                     }
                     catch (Exception ex)
                     {
